@@ -41,6 +41,19 @@ public abstract class MindWorker : Ascent.AI.MentalStateWorker
 public partial class PanickedWorker : MindWorker
 {
     protected override string State => "Panicked";
+
+    protected override bool Ask(Agent agent, out Task task)
+    {
+        // Flees the nearest hostile within 25 to a spot about 12 away from it, kept on the map.
+        // With none near he stays put, and Recovery ends the state after six quiet minutes.
+        var hostile = Mind.HostileNear(agent, 25f);
+        if (hostile is null) { task = StayPut(agent); return true; }
+        var away = agent.PositionWorld - hostile.PositionWorld;
+        away.Y = 0;
+        away = away.LengthSquared() < 0.01f ? new Godot.Vector3(1f, 0f, 0f) : away.Normalized();
+        task = new TaskIdle(agent, agent.Map.PositionClampToBounds((hostile.PositionWorld + away * 12f).ToMapSpace()), 0);
+        return true;
+    }
 }
 
 public class CoweringWorker : MindWorker
@@ -71,9 +84,25 @@ public class SurrenderedWorker : MindWorker
 public partial class LastStandWorker : MindWorker
 {
     protected override string State => "LastStand";
+
+    protected override bool Ask(Agent agent, out Task task)
+    {
+        // Fights the nearest hostile within 25; with none near he holds his ground.
+        var hostile = Mind.HostileNear(agent, 25f);
+        task = hostile is null ? StayPut(agent) : new TaskFight(agent, hostile);
+        return true;
+    }
 }
 
 public partial class BerserkWorker : MindWorker
 {
     protected override string State => "Berserk";
+
+    protected override bool Ask(Agent agent, out Task task)
+    {
+        // Attacks the nearest other human; with nobody left he stands down.
+        var victim = Mind.NearestOtherHuman(agent);
+        task = victim is null ? null : new TaskFight(agent, victim);
+        return task is not null;
+    }
 }

@@ -18,8 +18,8 @@ namespace AshMentalStates
                 // replaced.
                 if (__result || agent is not Human h) return;
                 if (MindBreaks.FreeTimeBreak(h) != "ComfortEating") return;
-                // Not required: with no snack to be had the game's refusal stands.
-                var eat = MindBreaks.Snack(h, required: false);
+                // Not a binge: with no snack to be had the game's refusal stands.
+                var eat = MindBreaks.Snack(h, binge: false);
                 if (eat != null) { task = eat; __result = true; }
             }
             catch (Exception ex) { MentalStatesMod.Log("comfort eating: " + ex.Message); }

@@ -1,12 +1,25 @@
+using Ascent.AI;
+using Ascent.Engine;
 using Ascent.Entities;
 
 namespace AshMentalStates
 {
     /// <summary>
-    /// Has no Ask of its own; what the break does comes from the base worker.
+    /// Walks to the border spot MindBreaks.ExitFor finds and steps off the map there; with no way
+    /// out he stands down.
     /// </summary>
     public class GivesUpWorker : MindWorker
     {
         protected override string State => "GivesUp";
+
+        protected override bool Ask(Agent agent, out Task task)
+        {
+            if (agent is not Human h || MindBreaks.ExitFor(h) is not Godot.Vector3 exit) { task = null; return false; }
+            var spot = exit.ToMapSpace();
+            // Standing on the spot he leaves; LeftPatch reports the despawn to MindBreaks.Gone.
+            if (h.PositionWorld.ToMapSpace() == spot) { h.Despawn(); task = StayPut(h); return true; }
+            task = new TaskIdle(h, spot, 0);
+            return true;
+        }
     }
 }

@@ -26,15 +26,15 @@ public static class Mind
         [States.Berserk] = "RankAndFile_Berserk",
         [States.Panicked] = "AshMind_Panicked",
         [States.Cowering] = "AshMind_Cowering",
-        [States.Sulking] = "AshMind_Sulking",
-        [States.Tantrum] = "AshMind_Tantrum",
-        [States.Breakdown] = "AshMind_Breakdown",
-        [States.WanderingDaze] = "AshMind_WanderingDaze",
-        [States.Catatonic] = "AshMind_Catatonic",
-        [States.GivesUp] = "AshMind_GivesUp",
-        [States.Binge] = "AshMind_Binge",
-        [States.LashingOut] = "AshMind_LashingOut",
-        [States.Fixation] = "AshMind_Fixation",
+        [MoodStates.Sulking] = "AshMind_Sulking",
+        [MoodStates.Tantrum] = "AshMind_Tantrum",
+        [MoodStates.Breakdown] = "AshMind_Breakdown",
+        [MoodStates.WanderingDaze] = "AshMind_WanderingDaze",
+        [MoodStates.Catatonic] = "AshMind_Catatonic",
+        [MoodStates.GivesUp] = "AshMind_GivesUp",
+        [MoodStates.Binge] = "AshMind_Binge",
+        [MoodStates.LashingOut] = "AshMind_LashingOut",
+        [MoodStates.Fixation] = "AshMind_Fixation",
     };
 
     public const string RalliedMood = "AshMind_Rallied";
@@ -85,11 +85,11 @@ public static class Mind
             double now = Clock();
             var same = StateOf(pawn);
             // Precedence weighs the current state, the asked-for one, whether the pawn is the
-            // player's and whether that state's cooldown still runs; anything but Entered is
+            // player's and whether that state's cooldown still runs; anything but Accepted is
             // logged as a refusal.
             Verdict v = Precedence.Decide(same, state, pawn.Faction == FactionDecOf.Player,
                                           Cooldowns.Active(pawn, state, now));
-            if (v != Verdict.Entered) return Refused(pawn, state, reason, v);
+            if (v != Verdict.Accepted) return Refused(pawn, state, reason, v);
             var dec = DecOf(state);
             if (dec == null) return Refused(pawn, state, reason, Verdict.UnknownState);
             // Lay the weapon down before the state starts, not after.

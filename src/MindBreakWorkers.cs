@@ -75,7 +75,7 @@ namespace AshMentalStates
             if (MindBreaks.LooksAfterThemselves(agent, out task)) return true;
             // Only humans can be fed a snack; anyone else is left to the game.
             if (agent is not Human h) return false;
-            task = MindBreaks.Snack(h, required: true, out var tooFar);
+            task = MindBreaks.Snack(h, binge: true, out var tooFar);
             // Food exists but is too far: leave the choice to the game.
             if (task == null && tooFar) return false;
             // No food anywhere: he idles on his own cell.
@@ -100,9 +100,15 @@ namespace AshMentalStates
     public class FixationWorker : MindWorker
     {
         /// <summary>
-        /// Gives no answer of its own.
+        /// Goes for the one he is fixed on; with no target in reach he stands down.
         /// </summary>
         protected override string State => "Fixation";
+        protected override bool Ask(Agent agent, out Task? task)
+        {
+            var at = MindBreaks.TargetOf(agent);
+            task = at == null ? null : new TaskMeleeAttack(agent, at);
+            return task != null;
+        }
     }
 
     /// <summary>A HUD alert for player pawns who are not in a break but are at risk of one: minor
@@ -115,8 +121,8 @@ namespace AshMentalStates
         {
             if (!((Ascent.Worlds.World.Active?.ActiveMap) is Map map)) return System.Linq.Enumerable.Empty<Human>();
             // Pawns already in a break or a mental state are left out. Severe mode takes every
-            // tier from Severe up; the other mode takes only Minor.
-            return map.GetSpawnedEntities<Human>().Where((Human h) => ((Agent)h).Faction == Ascent.Worlds.FactionDecOf.Player && !((Agent)h).IsDeadOrDowned && MindBreaks.ActiveBreak(h) == null && Mind.StateOf(h) == null && (Severe ? (int)MindBreaks.Risk(h).Item1 >= (int)Tier.Severe : MindBreaks.Risk(h).Item1 == Tier.Minor));
+            // tier from Major up; the other mode takes only Minor.
+            return map.GetSpawnedEntities<Human>().Where((Human h) => ((Agent)h).Faction == Ascent.Worlds.FactionDecOf.Player && !((Agent)h).IsDeadOrDowned && MindBreaks.ActiveBreak(h) == null && Mind.StateOf(h) == null && (Severe ? (int)MindBreaks.Risk(h).Item1 >= (int)Tier.Major : MindBreaks.Risk(h).Item1 == Tier.Minor));
         }
         public override bool ShouldDisplay()
         {

@@ -147,9 +147,9 @@ public static class MindSim
                 }
                 target = Clamp(target);
                 p.Mood += Math.Sign(target - p.Mood) * Math.Min(0.10, Math.Abs(target - p.Mood)); // moods ease, they do not jump
-                // Ties off passes a null temper. The simulation never has a medical room or a
-                // building, and a break within the last 72 hours counts as recent.
-                var fragile = Thresholds.Of(p.Optimist, p.Pessimist, opt.Ties ? p.Temper : null, hasMedical: false, hasBuilding: false, recentBreak: p.Clock.SinceLastBreakHours < 72);
+                // Ties off passes a null temper, and a break within the last 72 hours counts as
+                // recent.
+                var fragile = Thresholds.Of(p.Optimist, p.Pessimist, opt.Ties ? p.Temper : null, recentlyBroke: p.Clock.SinceLastBreakHours < 72);
                 if (opt.MoodFloor) p.Mood = Math.Max(p.Mood, fragile + 0.01 + 0.5 * p.Clock.Strain);
                 if (opt.MoodCeiling) p.Mood = Math.Min(p.Mood, 0.69); // stuck cheerful
                 // Every statistic and every roll uses pressure, which is mood with strain folded
@@ -180,7 +180,7 @@ public static class MindSim
                 if (p.InspiredLeft > 0 && p.InspirationCooldown > 0) r.InspiredInsideCooldown++;
                 // Step runs every hour, even during a break, so the clock keeps counting hours
                 // spent below each threshold.
-                var tier = Timing.Step(p.Clock, pr, fragile);
+                var tier = Timing.Step(p.Clock, pr, fragile, 1.0);
                 if (p.Clock.Active is not null)
                 {
                     inBreakN++;

@@ -44,3 +44,10 @@ public interface ISetting
     int Int { get; }
     int Index { get; }
 }
+
+/// <summary>What RegisterSaveData hands a mod's loader: the saved text and its version.</summary>
+public sealed class SaveLoad
+{
+    public int Version;
+    public string Data;
+}
