@@ -101,7 +101,7 @@ public static class MentalStatesMod
             PublishSurface();
             host.ScheduleEvery(60, () =>
             {
-                try { MindBreaks.Tick(); }
+                try { MindBreaks.Tick(); Dependence.Tick(); }
                 catch (Exception e) { Log("the break tick failed: " + e.Message); }
             });
 
@@ -128,6 +128,7 @@ public static class MentalStatesMod
                     var (tier, hours, threshold, straw) = MindBreaks.Risk(h);
                     Log($"  {Mind.Name(h)}: mood {h.Mood?.CurrentMood:P0}, {tier} ({hours:0.0} h), threshold {threshold:0.00}, final straw {straw ?? "-"}, break {MindBreaks.ActiveBreak(h) ?? "none"}, state {Mind.StateOf(h) ?? "none"}");
                 }
+                Dependence.Report();
             });
 
             // Started is set only when everything above has succeeded; a failed start leaves the
@@ -186,6 +187,7 @@ public static class MentalStatesMod
             ["EndFreeTimeBreak"] = new Func<object, string, bool>((p, reason) => p is Human a && MindBreaks.EndFreeTimeBreak(a, reason)),
         };
         Shared.Publish(CapabilityOwner, CapabilityName, 2, () => v2);
+        Dependence.Publish();
     }
 
     private static void OnSelected(Func<Agent, bool> act)

@@ -16,7 +16,7 @@ namespace AshMentalStates
             {
                 // Only player pawns get the bonus.
                 if (entity is not Human h || h.Faction != FactionDecOf.Player) return;
-                var mult = Inspirations.Multiplier(MindInspiration.Of(h), __instance.DecName);
+                var mult = Inspirations.Multiplier(MindInspiration.Of(h), __instance.DecName) * Dependence.Multiplier(h, __instance.DecName);
                 // A multiplier of exactly 1 leaves the value as the game computed it.
                 if (mult != 1d) __result = (float)(__result * mult);
             }
