@@ -29,9 +29,9 @@ namespace AshMentalStates
         public bool NeedsFood = false;                  // food stocked somewhere
         public double NeedsHoursUnderExtreme = 0;       // cumulative extreme exposure
         /// <summary>
-        /// Unlike the other gates this one defaults to true, so every built-in break has it on.
+        /// Off by default like the other gates; only GivesUp sets it.
         /// </summary>
-        public bool NeedsWayOut = true;                 // a way out exists
+        public bool NeedsWayOut = false;                // a way out exists
         public override string ToString() { return Id; }
     }
 
