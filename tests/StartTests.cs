@@ -59,8 +59,8 @@ public class StartTests
         Assert.DoesNotContain("patches", Game.LoaderRouteLog);
 
         // The other order, in a process of its own: the example starts the mod through the loader.
-        var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Parent!.Name;
-        var example = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../example/bin", config, "net10.0/Example.dll"));
+        var sep = Path.DirectorySeparatorChar;
+        var example = Path.Combine(AppContext.BaseDirectory.Replace($"{sep}tests{sep}bin{sep}", $"{sep}example{sep}bin{sep}"), "Example.dll");
         var log = Path.Combine(Path.GetTempPath(), $"ashmentalstates-example-{Guid.NewGuid():N}.log");
         var run = new ProcessStartInfo("dotnet", $"\"{example}\"") { RedirectStandardInput = true, RedirectStandardOutput = true };
         run.Environment["ASHMENTALSTATES_LOG"] = log;
