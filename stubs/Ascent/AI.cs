@@ -110,14 +110,13 @@ namespace Ascent.AI
     /// Each second: beside the target, and a blow of 5 when PostureController and AttackController allow;
     /// done when the target is down, destroyed or gone, or after 30 s in a row without a blow allowed.
     /// </summary>
-    public class TaskMeleeAttack : Task
+    public abstract class StrikeTask : Task
     {
         public const int GiveUpAfterRefusedSeconds = 30;
         private int _refused;
         public Entity Target { get; }
-        public TaskMeleeAttack(Agent owner, Entity target) : base(owner) { Target = target; }
+        protected StrikeTask(Agent owner, Entity target) : base(owner) { Target = target; }
         public override bool IsDone => Finished || Melee.Gone(Owner, Target);
-        public override string InfoReadoutString => $"Attacking {Target?.ShortNameOrLabel}.";
         protected override void OnStep()
         {
             _refused = Melee.Strike(Owner, Target) ? 0 : _refused + 1;
@@ -125,19 +124,21 @@ namespace Ascent.AI
         }
     }
 
-    /// <summary>As TaskMeleeAttack, for a fight (the game's own, or a berserker's); the target is the pawn's attack target.</summary>
-    public class TaskFight : Task
+    public class TaskMeleeAttack : StrikeTask
     {
-        private int _refused;
-        public Entity Target { get; }
-        public TaskFight(Agent owner, Entity target) : base(owner) { Target = target; }
-        public override bool IsDone => Finished || Melee.Gone(Owner, Target);
+        public TaskMeleeAttack(Agent owner, Entity target) : base(owner, target) { }
+        public override string InfoReadoutString => $"Attacking {Target?.ShortNameOrLabel}.";
+    }
+
+    /// <summary>A fight (the game's own, or a berserker's); the target is the pawn's attack target.</summary>
+    public class TaskFight : StrikeTask
+    {
+        public TaskFight(Agent owner, Entity target) : base(owner, target) { }
         public override string InfoReadoutString => $"Fighting {Target?.ShortNameOrLabel}.";
         protected override void OnStep()
         {
             Owner.Combat.AttackTarget = Target;
-            _refused = Melee.Strike(Owner, Target) ? 0 : _refused + 1;
-            if (_refused >= TaskMeleeAttack.GiveUpAfterRefusedSeconds) Finished = true;
+            base.OnStep();
         }
     }
 

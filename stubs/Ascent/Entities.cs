@@ -114,21 +114,6 @@ namespace Ascent.Entities
             (Owner as Agent)?.RefreshActiveTask();
         }
 
-        /// <summary>The host's call: back on their feet at full health.</summary>
-        public void Restore()
-        {
-            if (IsDead) return;
-            IsDowned = false;
-            HitPoints = MaxHitPoints;
-        }
-
-        /// <summary>The host's call: dead (still spawned until despawned).</summary>
-        public void Kill()
-        {
-            IsDead = true;
-            HitPoints = 0;
-            (Owner as Agent)?.ClearAllTasks();
-        }
     }
 
     // ---------------------------------------------------------------- agents
@@ -296,7 +281,6 @@ namespace Ascent.Entities
             return dec;
         }
 
-        public void Remove(string decName) => _traits.RemoveAll(t => t.DecName == decName);
     }
 
     public class Human : Agent
@@ -398,7 +382,6 @@ namespace Ascent.Entities
         private bool unlimited;
 
         public MentalStateDec State { get; private set; }
-        public float SecondsLeft => duration;
 
         public MentalStateTracker(Agent owner) { this.owner = owner; }
 

@@ -18,16 +18,14 @@ namespace Ascent.UI
         }
     }
 
-    /// <summary>Saving: nothing is written to disk; Save() counts the saves.</summary>
+    /// <summary>Saving: nothing is written to disk.</summary>
     public static class SaveMenu
     {
+#pragma warning disable CS0414 // the mod reads it by reflection
         private static bool OperationInProgress;
+#pragma warning restore CS0414
         /// <summary>Raised by Save() once the save is under way, just before the file is started.</summary>
         public static event Action SaveBeginning;
-        /// <summary>Raised while the file is being written (inside StartSaveToFile).</summary>
-        public static event Action SaveWriting;
-        public static int SavesWritten { get; private set; }
-        public static bool IsSaving => OperationInProgress;
 
         public static void Save()
         {
@@ -43,9 +41,7 @@ namespace Ascent.UI
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void StartSaveToFile()
         {
-            SaveWriting?.Invoke();
-            SavesWritten++;
-            GD.Print("[game] saved (save ", SavesWritten, ")");
+            GD.Print("[game] saved");
         }
     }
 
@@ -53,7 +49,6 @@ namespace Ascent.UI
     public class NamePlate : Control
     {
         private Entity target;
-        public Entity Target => target;
 
         public NamePlate(Entity target)
         {

@@ -16,14 +16,11 @@ namespace Ascent.Worlds
     public class World
     {
         public static World Active { get; set; }
-        /// <summary>Raised at the end of each Tick, after the agents and before the frame runs.</summary>
-        public static event Action Ticked;
 
         public Map HomeMap { get; }
         public Map ActiveMap { get; set; }
         public FactionManager FactionManager { get; } = new();
         public GameTime Time { get; } = new();
-        public long TicksRun { get; private set; }
 
         /// <summary>A world whose home map is also the active one. Set <see cref="Active"/> to use it.</summary>
         public World(Map home)
@@ -36,14 +33,12 @@ namespace Ascent.Worlds
         public void Tick()
         {
             Time.CurrentTime += TimeSpan.FromSeconds(1);
-            TicksRun++;
             Map map = ActiveMap;
             if (map != null)
             {
                 foreach (Agent agent in map.GetSpawnedEntities<Agent>())
                     TickAgent(agent, map);
             }
-            Ticked?.Invoke();
             (Godot.Engine.GetMainLoop() as SceneTree)?.RunFrame();
         }
 

@@ -20,7 +20,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3 operator *(Vector3 a, float f) => new(a.X * f, a.Y * f, a.Z * f);
-    public static Vector3 operator *(float f, Vector3 a) => a * f;
     public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
     public static bool operator !=(Vector3 a, Vector3 b) => !a.Equals(b);
     public float LengthSquared() => X * X + Y * Y + Z * Z;
@@ -64,8 +63,8 @@ public static class GD
 
 public class GodotObject
 {
-    internal bool Freed;
-    public static bool IsInstanceValid(GodotObject o) => o != null && !o.Freed;
+    /// <summary>Nothing is ever freed here: any object there is, is valid.</summary>
+    public static bool IsInstanceValid(GodotObject o) => o != null;
 }
 
 public class Node : GodotObject
@@ -76,7 +75,6 @@ public class Node : GodotObject
     public Node Parent { get; private set; }
     public IReadOnlyList<Node> GetChildren() => _children;
     public void AddChild(Node child) { child.Parent?._children.Remove(child); child.Parent = this; _children.Add(child); }
-    public void RemoveChild(Node child) { if (_children.Remove(child)) child.Parent = null; }
     public void QueueFree() => _queued = true;
     public bool IsQueuedForDeletion() => _queued;
     public Tween CreateTween() => new();
