@@ -30,6 +30,7 @@ internal static class Game
         File.WriteAllText(LogPath, "");
         Engine.SetMainLoop(Tree);
         GameUI.Instance = new GameUI();
+        _ = typeof(MentalStatesMod).Assembly;   // loaded, as the game loads a mod before its Decs
 
         // Without the loader: the mod stays off; another mod asks too, and the menu shows one notice.
         int mark = Mark;
