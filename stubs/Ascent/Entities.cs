@@ -534,24 +534,3 @@ namespace Ascent.Entities
         }
     }
 }
-
-namespace Ascent.Engine
-{
-    internal static class BuiltInDecs
-    {
-        /// <summary>The game's own decs go into the Dec database as soon as the game's assembly is used.</summary>
-#pragma warning disable CA2255 // a stand-in: its decs must be in the database before anyone looks
-        [ModuleInitializer]
-        internal static void Register()
-        {
-            global::Dec.Database.Register(FactionDecOf.Player);
-            global::Dec.Database.Register(NeedDecOf.Food);
-            global::Dec.Database.Register(NeedDecOf.Sleep);
-            global::Dec.Database.Register(NeedDecOf.Comfort);
-            global::Dec.Database.Register(AgentDec.DefaultHuman);
-            global::Dec.Database.Register(Bed.DefaultDec);
-            foreach (var stat in StatDecOf.All) global::Dec.Database.Register(stat);
-        }
-#pragma warning restore CA2255
-    }
-}
