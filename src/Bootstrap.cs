@@ -44,14 +44,14 @@ public partial class PanickedWorker : MindWorker
 
     protected override bool Ask(Agent agent, out Task task)
     {
-        // Flees the nearest hostile within 25 to a spot about 12 away from it, kept on the map.
+        // Flees the nearest hostile within 25 to a spot about 12 further from it, kept on the map.
         // With none near he stays put, and Recovery ends the state after six quiet minutes.
         var hostile = Mind.HostileNear(agent, 25f);
         if (hostile is null) { task = StayPut(agent); return true; }
         var away = agent.PositionWorld - hostile.PositionWorld;
         away.Y = 0;
         away = away.LengthSquared() < 0.01f ? new Godot.Vector3(1f, 0f, 0f) : away.Normalized();
-        task = new TaskIdle(agent, agent.Map.PositionClampToBounds((hostile.PositionWorld + away * 12f).ToMapSpace()), 0);
+        task = new TaskIdle(agent, agent.Map.PositionClampToBounds((agent.PositionWorld + away * 12f).ToMapSpace()), 0);
         return true;
     }
 }
