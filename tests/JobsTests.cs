@@ -3,6 +3,7 @@ using Ascent.AI;
 using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.UI;
+using Ascent.Worlds;
 using Godot;
 using RenriMex.NativeKit;
 
@@ -38,8 +39,9 @@ public class JobsTests
         Game.NewWorld();
         var ash = Game.Colonist("Ash");
         var bea = Game.Colonist("Bea", 22, 20);
-        var rex = Game.Spawn("Rex", Game.Raiders, 20, 30);
+        var rex = Game.Spawn("Rex", Game.Raiders, 20, 39);
         var chair = Game.Thing("chair", 18, 20, seat: true);
+        float stood = ash.PositionWorld.DistanceTo(rex.PositionWorld);
         Game.Dev("Selected pawn: " + state, ash);
         Assert.Equal(state, Mind.StateOf(ash));
         var task = ash.ActiveTask;
@@ -50,7 +52,7 @@ public class JobsTests
             case "LastStand": Assert.Same(rex, ((TaskFight)task).Target); break;
             case "Berserk": Assert.Same(bea, ((TaskFight)task).Target); break;
             case "Tantrum": Assert.Same(chair, ((TaskMeleeAttack)task).Target); break;
-            case "Panicked": Assert.True(spot.DistanceTo(rex.PositionWorld) > 10); break;
+            case "Panicked": Assert.True(spot.DistanceTo(rex.PositionWorld) > stood); break;
             case "Cowering" or "Breakdown": Assert.Equal(ash.PositionWorld, spot); break;
             case "Sulking": Assert.True(spot.DistanceTo(bea.PositionWorld) > 10); break;
             case "WanderingDaze": Assert.True(spot.DistanceTo(ash.PositionWorld) > 14); break;
@@ -315,6 +317,10 @@ public class JobsTests
         OnlyReady("ComfortEating", () => Game.Jump(2400));
         Assert.Equal("ComfortEating", MindBreaks.FreeTimeBreak(bea));
         Assert.Contains("Bea eats for comfort (food ", Game.Since(mark));
+        // Not hungry, she is refused a meal by the game alone; the patch hands her the snack once it is due.
+        World.Active.Time.CurrentTime += TimeSpan.FromHours(MindBreaks.SnackEveryHours);
+        Assert.True(new DecisionNode_Eat().TryGetTaskFor(bea, out var snack));
+        Assert.IsType<TaskEat>(snack);
         Assert.False(end(bea, "a friend's talk"));
         Assert.Equal("ComfortEating", MindBreaks.FreeTimeBreak(bea));
     }
@@ -364,13 +370,23 @@ public class JobsTests
     }
 
     [Fact]
-    public void ASaveStopsATantrumsFightAndGivesAFreshTask()
+    public void ASaveStopsATantrumsFightGivesAFreshTaskAndTheBreakTickWaits()
     {
         var (ash, _) = Tantrum();
+        var bea = World.Active.HomeMap.GetSpawnedEntities<Human>().Single(h => h.Name == "Bea");
         var fight = Assert.IsType<TaskMeleeAttack>(ash.ActiveTask);
-        SaveMenu.Save();
+        Mind.TryEnter(bea, "Breakdown", "another mod");
+        // The game ticks on while the file is written: the break tick leaves the state unadopted.
+        string during = "";
+        Action writing = () => { Game.Run(60); during = MindBreaks.ActiveBreak(bea); };
+        SaveMenu.SaveBeginning += writing;
+        try { SaveMenu.Save(); }
+        finally { SaveMenu.SaveBeginning -= writing; }
+        Assert.Null(during);
         Assert.NotSame(fight, ash.ActiveTask);
         Assert.IsType<TaskIdle>(ash.ActiveTask);
+        Game.Run(60);
+        Assert.Equal("Breakdown", MindBreaks.ActiveBreak(bea));
     }
 
     [Fact]
