@@ -98,6 +98,7 @@ internal static class Game
         Start();
         var world = new World(new Map(size, size));
         World.Active = world;
+        GameUI.Instance = new GameUI();
         world.FactionManager.SetRelationshipBothWays(FactionDecOf.Player, Raiders, FactionRelationship.Hostile);
         world.FactionManager.SetRelationshipBothWays(FactionDecOf.Player, Traders, FactionRelationship.Friendly);
         Selection.Clear();
