@@ -99,7 +99,7 @@ static class Program
 
     static void BuildWorld()
     {
-        map = new Map(40, 40, "home");
+        map = new Map(40, 40);
         world = new World(map);
         World.Active = world;
 
@@ -123,7 +123,7 @@ static class Program
         }
 
         // One visitor of a friendly faction.
-        var traders = new FactionDec { DecName = "RiverTraders", Label = "the river traders" };
+        var traders = new FactionDec { DecName = "RiverTraders" };
         Dec.Database.Register(traders);
         world.FactionManager.SetRelationshipBothWays(FactionDecOf.Player, traders, FactionRelationship.Friendly);
         var visitor = new Human("Hugo", traders, Gender.Male) { Group = "river caravan" };
@@ -238,7 +238,7 @@ static class Program
     {
         if (raiders == null)
         {
-            raiders = new FactionDec { DecName = "Raiders", Label = "the raiders" };
+            raiders = new FactionDec { DecName = "Raiders" };
             Dec.Database.Register(raiders);
             world.FactionManager.SetRelationshipBothWays(FactionDecOf.Player, raiders, FactionRelationship.Hostile);
         }

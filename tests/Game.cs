@@ -19,8 +19,8 @@ internal static class Game
     public static readonly string LogPath = Path.Combine(Path.GetTempPath(), $"ashmentalstates-tests-{Environment.ProcessId}.log");
     public static readonly SceneTree Tree = new();
     public static readonly List<(string Name, Dictionary<string, object> Data)> Events = new();
-    public static readonly FactionDec Raiders = new() { DecName = "Raiders", Label = "raiders" };
-    public static readonly FactionDec Traders = new() { DecName = "Traders", Label = "traders" };
+    public static readonly FactionDec Raiders = new() { DecName = "Raiders" };
+    public static readonly FactionDec Traders = new() { DecName = "Traders" };
     public static string NoLoaderLog, NoLoaderPrinted, GameRouteLog, LoaderRouteLog;
     public static int DialogsBeforeMenu;
 

@@ -27,7 +27,6 @@ namespace Ascent.AI
         }
 
         protected abstract void OnStep();
-        public override string ToString() => InfoReadoutString;
 
         /// <summary>Walks up to <paramref name="speed"/> units towards the goal, stopping within <paramref name="stopWithin"/>; true once there.</summary>
         protected static bool WalkTowards(Agent a, Vector3 goal, float stopWithin, float speed)
@@ -130,16 +129,11 @@ namespace Ascent.AI
         public override string InfoReadoutString => $"Attacking {Target?.ShortNameOrLabel}.";
     }
 
-    /// <summary>A fight (the game's own, or a berserker's); the target is the pawn's attack target.</summary>
+    /// <summary>A fight (the game's own, or a berserker's).</summary>
     public class TaskFight : StrikeTask
     {
         public TaskFight(Agent owner, Entity target) : base(owner, target) { }
         public override string InfoReadoutString => $"Fighting {Target?.ShortNameOrLabel}.";
-        protected override void OnStep()
-        {
-            Owner.Combat.AttackTarget = Target;
-            base.OnStep();
-        }
     }
 
     /// <summary>Eats where the pawn stands: a tenth of the food need each second, until full.</summary>
@@ -177,18 +171,10 @@ namespace Ascent.AI
         }
     }
 
-    /// <summary>Stands beside the other pawn and talks for 10 s.</summary>
-    public class TaskTalk : Task
+    /// <summary>A talk with another pawn; nothing here starts one.</summary>
+    public abstract class TaskTalk : Task
     {
-        public Agent Partner { get; }
-        public TaskTalk(Agent owner, Agent partner) : base(owner) { Partner = partner; }
-        public override bool IsDone => Finished || Melee.Gone(Owner, Partner);
-        public override string InfoReadoutString => $"Talking with {Partner?.ShortNameOrLabel}.";
-        protected override void OnStep()
-        {
-            WalkTowards(Owner, Partner.PositionWorld, 1f, TaskIdle.WalkSpeed);
-            if (SecondsRun >= 10) Finished = true;
-        }
+        protected TaskTalk(Agent owner) : base(owner) { }
     }
 
     /// <summary>The stores always hold food: always a meal.</summary>
@@ -247,13 +233,10 @@ namespace Ascent.AI
     public struct FloatRange
     {
         public float Min, Max;
-        public FloatRange(float min, float max) { Min = min; Max = max; }
-        public override string ToString() => $"{Min}~{Max}";
     }
 
     public class MentalStateDec : global::Dec.Dec
     {
-        public string Label;
         /// <summary>The state's length in game hours, drawn between Min and Max; a Max of 0 runs until the state is ended.</summary>
         public FloatRange DurationHours;
         /// <summary>A MentalStateWorker subclass; one instance per dec is made when first asked.</summary>

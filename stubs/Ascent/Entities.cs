@@ -44,7 +44,6 @@ namespace Ascent.Entities
         }
 
         protected virtual void OnDespawned() { }
-        public override string ToString() => ShortNameOrLabel;
     }
 
     public class StaticEntityDec : global::Dec.Dec
@@ -118,18 +117,17 @@ namespace Ascent.Entities
 
     // ---------------------------------------------------------------- agents
 
-    public enum Gender { Male, Female, Other }
+    public enum Gender { Male, Female }
 
     public class NeedDec : global::Dec.Dec
     {
-        public string Label;
     }
 
     public static class NeedDecOf
     {
-        public static readonly NeedDec Food = new() { DecName = "Food", Label = "food" };
-        public static readonly NeedDec Sleep = new() { DecName = "Sleep", Label = "sleep" };
-        public static readonly NeedDec Comfort = new() { DecName = "Comfort", Label = "comfort" };
+        public static readonly NeedDec Food = new() { DecName = "Food" };
+        public static readonly NeedDec Sleep = new() { DecName = "Sleep" };
+        public static readonly NeedDec Comfort = new() { DecName = "Comfort" };
     }
 
     public class AgentNeed
@@ -141,14 +139,12 @@ namespace Ascent.Entities
 
     public class AgentDec : global::Dec.Dec
     {
-        public string Label;
         public Dictionary<NeedDec, AgentNeed> Needs = new();
 
         /// <summary>A human: food empties in 16 h, sleep in 20 h, comfort in 24 h; each has a Max of 100.</summary>
         public static readonly AgentDec DefaultHuman = new()
         {
             DecName = "Human",
-            Label = "human",
             Needs =
             {
                 [NeedDecOf.Food] = new AgentNeed { Max = 100f, HoursToEmpty = 16f },
@@ -264,7 +260,6 @@ namespace Ascent.Entities
 
     public class TraitDec : global::Dec.Dec
     {
-        public string Label;
     }
 
     public class TraitTracker
@@ -276,7 +271,7 @@ namespace Ascent.Entities
         public TraitDec Add(string decName)
         {
             var dec = global::Dec.Database<TraitDec>.Get(decName);
-            if (dec == null) { dec = new TraitDec { DecName = decName, Label = decName }; global::Dec.Database.Register(dec); }
+            if (dec == null) { dec = new TraitDec { DecName = decName }; global::Dec.Database.Register(dec); }
             if (!_traits.Contains(dec)) _traits.Add(dec);
             return dec;
         }
@@ -303,7 +298,6 @@ namespace Ascent.Entities
     {
         private readonly Agent _owner;
         public bool IsDrafted { get; set; }
-        public Entity AttackTarget { get; set; }
         public AttackController AttackController { get; }
         public PostureController PostureController { get; }
 
@@ -314,10 +308,9 @@ namespace Ascent.Entities
             PostureController = new PostureController(owner);
         }
 
-        /// <summary>Drops the target and any fight under way.</summary>
+        /// <summary>Drops any fight under way.</summary>
         public void ClearAttackTarget()
         {
-            AttackTarget = null;
             if (_owner.ActiveTask is TaskFight) _owner.ClearAllTasks();
         }
     }
@@ -426,8 +419,6 @@ namespace Ascent.Entities
     {
         public string Label;
         public float Magnitude;
-        public ConditionalMoodEffect() { }
-        public ConditionalMoodEffect(string label, float magnitude) { Label = label; Magnitude = magnitude; }
     }
 
     public class MoodTracker
@@ -483,7 +474,6 @@ namespace Ascent.Entities
     public class StatWorker
     {
         public StatDec Dec { get; set; }
-        public StatWorker() { }
         public StatWorker(StatDec dec) { Dec = dec; }
 
         /// <summary>Appends the base line of the stat's readout.</summary>

@@ -74,7 +74,7 @@ namespace Ascent.UI
         public static bool IsOpen { get; set; }
     }
 
-    public sealed record Dialog(string Title, string Message, Action OnConfirm);
+    public sealed record Dialog(string Title, string Message);
 
     public static class DialogMaker
     {
@@ -83,7 +83,7 @@ namespace Ascent.UI
 
         public static void MakeTextBoxWithConfirm(string title, string message, Action onConfirm)
         {
-            Shown.Add(new Dialog(title, message, onConfirm));
+            Shown.Add(new Dialog(title, message));
             GD.Print("[dialog] ", title, ": ", message);
         }
     }

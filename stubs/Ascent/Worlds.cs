@@ -18,7 +18,7 @@ namespace Ascent.Worlds
         public static World Active { get; set; }
 
         public Map HomeMap { get; }
-        public Map ActiveMap { get; set; }
+        public Map ActiveMap { get; }
         public FactionManager FactionManager { get; } = new();
         public GameTime Time { get; } = new();
 
@@ -64,13 +64,11 @@ namespace Ascent.Worlds
 
     public class FactionDec : global::Dec.Dec
     {
-        public string Label;
-        public override string ToString() => Label ?? DecName;
     }
 
     public static class FactionDecOf
     {
-        public static readonly FactionDec Player = new() { DecName = "Player", Label = "the colony" };
+        public static readonly FactionDec Player = new() { DecName = "Player" };
     }
 
     public enum FactionRelationship { Hostile, Neutral, Friendly }
@@ -112,13 +110,11 @@ namespace Ascent.Maps
         private readonly List<Entity> _spawned = new();
         public int Width { get; }
         public int Depth { get; }
-        public string Name { get; set; }
 
-        public Map(int width, int depth, string name = "map")
+        public Map(int width, int depth)
         {
             Width = Math.Max(1, width);
             Depth = Math.Max(1, depth);
-            Name = name;
         }
 
         /// <summary>Puts the entity on the cell (kept within bounds), taking it off any map it was on.</summary>
@@ -140,14 +136,12 @@ namespace Ascent.Maps
             => new(Math.Clamp(cell.X, 0, Width - 1), 0, Math.Clamp(cell.Z, 0, Depth - 1));
 
         public bool InBounds(Vector3I cell) => cell.X >= 0 && cell.X < Width && cell.Z >= 0 && cell.Z < Depth;
-
-        public override string ToString() => Name;
     }
 
     /// <summary>No paths are found; every spot inside the map counts as reachable.</summary>
     public class Pathfinder
     {
-        public enum PathEndBehavior { ExactGoal, ExactGoalOrReachableNearestPos, NearestPos }
+        public enum PathEndBehavior { ExactGoal, ExactGoalOrReachableNearestPos }
 
         private readonly Agent _owner;
         public Pathfinder(Agent owner) { _owner = owner; }

@@ -9,7 +9,6 @@ public class Harmony
 {
     private readonly Lib::HarmonyLib.Harmony _real;
     public Harmony(string id) { _real = new Lib::HarmonyLib.Harmony(id); }
-    public string Id => _real.Id;
 
     public MethodInfo Patch(MethodBase original, HarmonyMethod prefix = null, HarmonyMethod postfix = null,
                             HarmonyMethod transpiler = null, HarmonyMethod finalizer = null)

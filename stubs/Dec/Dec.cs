@@ -13,7 +13,6 @@ public class Dec
     public string DecName { get; set; } = "";
     /// <summary>Runs once every dec of a load is in its database; problems go to the reporter.</summary>
     public virtual void PostLoad(Action<string> reporter) { }
-    public override string ToString() => DecName;
 }
 
 public static class Database<T> where T : Dec

@@ -10,7 +10,6 @@ public struct Vector2
     public float X, Y;
     public Vector2(float x, float y) { X = x; Y = y; }
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
-    public override string ToString() => $"({X}, {Y})";
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -20,8 +19,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3 operator *(Vector3 a, float f) => new(a.X * f, a.Y * f, a.Z * f);
-    public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
-    public static bool operator !=(Vector3 a, Vector3 b) => !a.Equals(b);
     public float LengthSquared() => X * X + Y * Y + Z * Z;
     public float Length() => MathF.Sqrt(LengthSquared());
     public Vector3 Normalized() { var l = Length(); return l == 0 ? this : this * (1f / l); }
@@ -54,7 +51,7 @@ public struct Color
     public override string ToString() => $"({R:0.##}, {G:0.##}, {B:0.##}, {A:0.##})";
 }
 
-public enum HorizontalAlignment { Left, Center, Right, Fill }
+public enum HorizontalAlignment { Center }
 
 public static class GD
 {
@@ -72,9 +69,8 @@ public class Node : GodotObject
     private readonly List<Node> _children = new();
     private bool _queued;
     public string Name { get; set; } = "";
-    public Node Parent { get; private set; }
     public IReadOnlyList<Node> GetChildren() => _children;
-    public void AddChild(Node child) { child.Parent?._children.Remove(child); child.Parent = this; _children.Add(child); }
+    public void AddChild(Node child) => _children.Add(child);
     public void QueueFree() => _queued = true;
     public bool IsQueuedForDeletion() => _queued;
     public Tween CreateTween() => new();
@@ -83,42 +79,38 @@ public class Node : GodotObject
 
 public class CanvasItem : Node
 {
-    public bool Visible { get; set; } = true;
+    public bool Visible { get; } = true;
     public Color Modulate { get; set; } = new(1f, 1f, 1f, 1f);
 }
 
 public class Control : CanvasItem
 {
-    public enum LayoutPreset { TopLeft, CenterTop, Center, FullRect }
-    public enum LayoutPresetMode { Minsize, KeepWidth, KeepHeight, KeepSize }
+    public enum LayoutPreset { CenterTop }
+    public enum LayoutPresetMode { KeepSize }
     public Vector2 Position { get; set; }
-    public readonly Dictionary<string, object> ThemeOverrides = new();
-    public void AddThemeFontSizeOverride(string name, int size) => ThemeOverrides[name] = size;
-    public void AddThemeColorOverride(string name, Color color) => ThemeOverrides[name] = color;
-    public void AddThemeConstantOverride(string name, int value) => ThemeOverrides[name] = value;
-    public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode mode = LayoutPresetMode.Minsize, int margin = 0) { }
+    public void AddThemeFontSizeOverride(string name, int size) { }
+    public void AddThemeColorOverride(string name, Color color) { }
+    public void AddThemeConstantOverride(string name, int value) { }
+    public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode mode) { }
 }
 
 public class Label : Control
 {
     public string Text { get; set; } = "";
-    public HorizontalAlignment HorizontalAlignment { get; set; }
+    public HorizontalAlignment HorizontalAlignment { set { } }
 }
 
-/// <summary>Records its steps; nothing animates.</summary>
+/// <summary>Nothing animates: the steps are taken and dropped.</summary>
 public class Tween : GodotObject
 {
-    public readonly List<string> Steps = new();
-    public Tween TweenInterval(double seconds) { Steps.Add($"interval {seconds}"); return this; }
-    public Tween TweenProperty(GodotObject target, string property, object to, double seconds) { Steps.Add($"{property} -> {to} over {seconds}"); return this; }
-    public Tween TweenCallback(Callable callback) { Steps.Add("callback"); return this; }
+    public Tween TweenInterval(double seconds) => this;
+    public Tween TweenProperty(GodotObject target, string property, object to, double seconds) => this;
+    public Tween TweenCallback(Callable callback) => this;
 }
 
 public readonly struct Callable
 {
-    public readonly Action Action;
-    private Callable(Action action) { Action = action; }
-    public static Callable From(Action action) => new(action);
+    public static Callable From(Action action) => default;
 }
 
 public class MainLoop : GodotObject { }
