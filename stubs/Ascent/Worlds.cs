@@ -18,7 +18,7 @@ namespace Ascent.Worlds
         public static World Active { get; set; }
 
         public Map HomeMap { get; }
-        public Map ActiveMap { get; }
+        public Map ActiveMap => HomeMap;
         public FactionManager FactionManager { get; } = new();
         public GameTime Time { get; } = new();
 
@@ -26,7 +26,6 @@ namespace Ascent.Worlds
         public World(Map home)
         {
             HomeMap = home;
-            ActiveMap = home;
         }
 
         /// <summary>One game second: time, each spawned agent of the active map, then one frame of the scene tree.</summary>

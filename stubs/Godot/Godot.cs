@@ -79,7 +79,7 @@ public class Node : GodotObject
 
 public class CanvasItem : Node
 {
-    public bool Visible { get; } = true;
+    public bool Visible => true;
     public Color Modulate { get; set; } = new(1f, 1f, 1f, 1f);
 }
 
