@@ -510,9 +510,11 @@ namespace AshMentalStates
             // Any mental state still present, or a replacement noted by Noted, counts as an
             // interruption, and interruptions give no relief.
             if (Mind.StateOf(h) != null || was == "interrupted") return "interrupted";
+            // Watch sees a fight only on a tick, so a LashingOut target downed between two ticks
+            // also counts as fought.
             return was == "nothing to do"
                 && (d.Id == "LashingOut" || d.Id == "Fixation")
-                ? (d.Id == "LashingOut" && t.Fought ? "got it out of their system"
+                ? (d.Id == "LashingOut" && (t.Fought || t.Target != null && t.Target.IsDeadOrDowned) ? "got it out of their system"
                     : d.Id == "Fixation" && t.Target != null && t.Target.IsDeadOrDowned ? "the one they were after is down"
                     : "lost the one they were after")
                 : "passed";

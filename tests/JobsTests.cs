@@ -285,6 +285,26 @@ public class JobsTests
         Assert.Contains("Ash: Breakdown taken up (entered from outside the break engine)", Game.Since(mark));
     }
 
+    [Fact]
+    public void ALashingOutThatDownsItsTargetBetweenTwoTicksGetsItOutOfTheirSystem()
+    {
+        Game.NewWorld();
+        var ash = Game.Colonist("Ash", mood: 0.05f);
+        var bea = Game.Colonist("Bea", 24, 20);
+        Game.Colonist("Cal", 5, 5);
+        // Another mod's social surface: Ash rates Bea at -40.
+        Shared.Publish("renrimex.social", "ties", 2, () => new Dictionary<string, object>
+        {
+            ["Top"] = new Func<object, int, List<KeyValuePair<object, int>>>((p, n) => p == ash ? new() { new(bea, -40) } : new()),
+            ["Label"] = new Func<object, object, string>((a, b) => "Rival"),
+        });
+        try { OnlyReady("LashingOut", () => { for (int i = 0; i < 48 * 60 && !Game.Events.Any(e => e.Name == "MentalBreakEnded"); i++) Game.Run(60); }); }
+        finally { Shared.Publish("renrimex.social", "ties", 2, () => null); }
+        Assert.True(bea.Health.IsDowned);
+        Assert.Equal("got it out of their system", Event("MentalBreakEnded")["Reason"]);
+        Assert.True(HasMood(ash, MindBreaks.ReliefMood));
+    }
+
     // A break of one id only: the chooser picks among the ready breaks.
     private static void OnlyReady(string id, Action run)
     {
