@@ -192,8 +192,10 @@ internal static class Dependence
         if (map is null)
         {
             // With no active map the cache empties and the clock restarts, so the next tick adds
-            // no strain for the gap.
+            // no strain for the gap; stats are recalculated without the factor.
+            var held = _withdrawing.Keys.ToList();
             _withdrawing.Clear();
+            foreach (var h in held) Recalculate(h);
             _lastTick = double.NaN;
             return;
         }
@@ -280,9 +282,13 @@ internal static class Dependence
             }
         }
 
-        // Destroyed or unmapped humans are dropped from the cache after the pass.
+        // Destroyed or unmapped humans are dropped from the cache after the pass, and their stats
+        // recalculated without the factor.
         foreach (var gone in _withdrawing.Keys.Where(k => k.IsDestroyed || k.Map is null).ToList())
+        {
             _withdrawing.Remove(gone);
+            Recalculate(gone);
+        }
     }
 
     static void Recalculate(Human h)

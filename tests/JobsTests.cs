@@ -521,7 +521,11 @@ public class JobsTests
         Assert.True(((Func<object, string, bool>)surface["Withdrawing"])(ash, "rootfire"));
         Assert.Equal(3, ((Func<object, string, int>)surface["StepsOf"])(ash, "rootfire"));
         DevMenu.Run("Report break risk");
+        // Ash is off the map while the withdrawal ends.
+        ash.Despawn();
+        Game.Run(60);
         nowHours = 170;
+        World.Active.HomeMap.Spawn(ash, new Vector3I(20, 0, 20));
         Game.Run(60);
         Assert.False(HasMood(ash, "AshMind_Withdrawal_Rootfire"));
         Assert.Equal(1f, ash.Stats.GetValue(StatDecOf.GlobalWorkSpeed), 3);
