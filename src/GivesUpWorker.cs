@@ -16,8 +16,9 @@ namespace AshMentalStates
         {
             if (agent is not Human h || MindBreaks.ExitFor(h) is not Godot.Vector3 exit) { task = null; return false; }
             var spot = exit.ToMapSpace();
-            // Standing on the spot he leaves; LeftPatch reports the despawn to MindBreaks.Gone.
-            if (h.PositionWorld.ToMapSpace() == spot) { h.Despawn(); task = StayPut(h); return true; }
+            // Standing on the spot he leaves once the break engine holds his GivesUp (or never will),
+            // so that LeftPatch's report to MindBreaks.Gone closes it.
+            if (h.PositionWorld.ToMapSpace() == spot && (MindBreaks.ActiveBreak(h) == "GivesUp" || !MindBreaks.Breaks(h))) { h.Despawn(); task = StayPut(h); return true; }
             task = new TaskIdle(h, spot, 0);
             return true;
         }

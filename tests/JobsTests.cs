@@ -375,11 +375,13 @@ public class JobsTests
         Assert.Contains("Ash smashed the chair to pieces", Game.Since(mark));
     }
 
-    [Fact]
-    public void AColonistWhoGivesUpWalksOffAndHasLeftForGood()
+    [Theory]
+    [InlineData(400, 200)]
+    [InlineData(40, 39)]   // already on the border
+    public void AColonistWhoGivesUpWalksOffAndHasLeftForGood(int size, int x)
     {
-        Game.NewWorld(400);
-        var ash = Game.Colonist("Ash", 200, 200);
+        Game.NewWorld(size);
+        var ash = Game.Colonist("Ash", x, size / 2);
         Game.Run(70);
         Game.Dev("Selected pawn: GivesUp", ash);
         for (int i = 0; i < 600 && ash.IsSpawned; i++) Game.Run(1);
