@@ -44,12 +44,12 @@ namespace AshMentalStates
                 label.AddThemeConstantOverride("outline_size", 6);
                 root.AddChild(label);
                 label.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.CenterTop, Control.LayoutPresetMode.KeepSize);
-                // Lines already freed or about to be are dropped first, so the stack shrinks as
-                // old lines fade.
+                // Lines already freed or about to be are dropped first, so the stack starts again
+                // at 132 once the old lines have faded.
                 Live.RemoveAll(l => !GodotObject.IsInstanceValid(l) || l.IsQueuedForDeletion());
-                // Each live line pushes the new one 30 down from 132, e.g. two live lines put it
-                // at 192.
-                label.Position += new Vector2(0f, 132f + 30f * Live.Count);
+                // The new line goes 30 below the lowest live one, e.g. live lines at 132 and 162 put
+                // it at 192.
+                label.Position += new Vector2(0f, Live.Count == 0 ? 132f : Live.Max(l => l.Position.Y) - label.Position.Y + 30f);
                 Live.Add(label);
                 var tween = label.CreateTween();
                 // Held for five seconds, then faded over one and freed.

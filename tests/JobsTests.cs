@@ -498,6 +498,10 @@ public class JobsTests
         Assert.Equal(new[] { "Ash is having a breakdown.", "Bea is having a breakdown." }, labels.Select(l => l.Text));
         Assert.All(labels, l => Assert.Equal("MindNotice", l.Name));
         Assert.Equal(30f, labels[1].Position.Y - labels[0].Position.Y);
+        // Ash's line fades first; the next line goes below Bea's, not over it.
+        labels[0].QueueFree();
+        Notice.Show("Cal is inspired.");
+        Assert.Equal(30f, GameUI.Instance.GetChildren().OfType<Label>().Last().Position.Y - labels[1].Position.Y);
     }
 
     [Fact]
