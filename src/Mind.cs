@@ -120,6 +120,8 @@ public static class Mind
                 return Refused(pawn, state, reason, Verdict.NothingToDo);
             }
 
+            // The displaced state's cooldown begins, as when it ends any other way.
+            if (States.IsOurs(same)) Cooldowns.Start(pawn, same!, now, Tuning.CooldownAfter(same!));
             Changed(pawn, same, state, reason, source);
             // A spread's own entries do not spread again.
             if (state == States.Panicked && source is not SpreadSource) Spread(pawn, now);

@@ -122,6 +122,7 @@ public class JobsTests
         Game.NewWorld();
         var ash = Game.Colonist("Ash");
         Game.Spawn("Rex", Game.Raiders, 20, 30);
+        Game.Dev("Selected pawn: Panicked", ash);
         Game.Dev("Selected pawn: LastStand", ash);
         int mark = Game.Mark;
         Game.Dev("Selected pawn: rally (end the state)", ash);
@@ -129,7 +130,10 @@ public class JobsTests
         Assert.True(HasMood(ash, Mind.RalliedMood));
         Assert.Equal("rallied", Event("MentalStateChanged")["Reason"]);
         Game.Dev("Selected pawn: LastStand", ash);
+        Game.Dev("Selected pawn: Panicked", ash);
         Assert.Contains("Ash: LastStand refused (OnCooldown; asked for: dev command)", Game.Since(mark));
+        // The panic the last stand displaced is on its cooldown too.
+        Assert.Contains("Ash: Panicked refused (OnCooldown; asked for: dev command)", Game.Since(mark));
     }
 
     [Fact]
