@@ -302,7 +302,12 @@ public class JobsTests
             ["Top"] = new Func<object, int, List<KeyValuePair<object, int>>>((p, n) => p == ash ? new() { new(bea, -40) } : new()),
             ["Label"] = new Func<object, object, string>((a, b) => "Rival"),
         });
-        try { OnlyReady("LashingOut", () => { for (int i = 0; i < 48 * 60 && !Game.Events.Any(e => e.Name == "MentalBreakEnded"); i++) Game.Run(60); }); }
+        Game.Run(70);
+        try
+        {
+            OnlyReady("LashingOut", () => Game.Jump(2400));
+            for (int i = 0; i < 60 && !Game.Events.Any(e => e.Name == "MentalBreakEnded"); i++) Game.Run(60);
+        }
         finally { Shared.Publish("renrimex.social", "ties", 2, () => null); }
         Assert.True(bea.Health.IsDowned);
         Assert.Equal("got it out of their system", Event("MentalBreakEnded")["Reason"]);
