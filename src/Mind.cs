@@ -114,7 +114,8 @@ public static class Mind
             {
                 Tracks.Remove(pawn);     // reading the residue would log a phantom start
                 // The pawn's earlier state was displaced by the failed start, so listeners still
-                // hear that it ended.
+                // hear that it ended, and its cooldown begins.
+                if (States.IsOurs(same)) Cooldowns.Start(pawn, same!, now, Tuning.CooldownAfter(same!));
                 if (same != null)
                     Changed(pawn, same, null, $"replaced by {state}, which had nothing to do", source);
                 return Refused(pawn, state, reason, Verdict.NothingToDo);

@@ -121,8 +121,11 @@ public class JobsTests
     {
         Game.NewWorld();
         var ash = Game.Colonist("Ash");
-        Game.Spawn("Rex", Game.Raiders, 20, 30);
+        // Alone, a berserker has nobody to attack: the failed start displaces the panic.
         Game.Dev("Selected pawn: Panicked", ash);
+        Game.Dev("Selected pawn: Berserk", ash);
+        Game.Spawn("Rex", Game.Raiders, 20, 30);
+        Game.Dev("Selected pawn: Cowering", ash);
         Game.Dev("Selected pawn: LastStand", ash);
         int mark = Game.Mark;
         Game.Dev("Selected pawn: rally (end the state)", ash);
@@ -130,9 +133,11 @@ public class JobsTests
         Assert.True(HasMood(ash, Mind.RalliedMood));
         Assert.Equal("rallied", Event("MentalStateChanged")["Reason"]);
         Game.Dev("Selected pawn: LastStand", ash);
+        Game.Dev("Selected pawn: Cowering", ash);
         Game.Dev("Selected pawn: Panicked", ash);
         Assert.Contains("Ash: LastStand refused (OnCooldown; asked for: dev command)", Game.Since(mark));
-        // The panic the last stand displaced is on its cooldown too.
+        // The states displaced on the way are on their cooldowns too.
+        Assert.Contains("Ash: Cowering refused (OnCooldown; asked for: dev command)", Game.Since(mark));
         Assert.Contains("Ash: Panicked refused (OnCooldown; asked for: dev command)", Game.Since(mark));
     }
 
