@@ -110,19 +110,19 @@ public static class Mind
             _entering = pawn;
             try { pawn.Mental.StartMentalState(dec); }
             finally { _entering = null; }
+            // The earlier state is displaced whether or not the start holds, so its cooldown begins,
+            // as when it ends any other way.
+            if (States.IsOurs(same)) Cooldowns.Start(pawn, same!, now, Tuning.CooldownAfter(same!));
             if (StateOf(pawn) != state)
             {
                 Tracks.Remove(pawn);     // reading the residue would log a phantom start
                 // The pawn's earlier state was displaced by the failed start, so listeners still
-                // hear that it ended, and its cooldown begins.
-                if (States.IsOurs(same)) Cooldowns.Start(pawn, same!, now, Tuning.CooldownAfter(same!));
+                // hear that it ended.
                 if (same != null)
                     Changed(pawn, same, null, $"replaced by {state}, which had nothing to do", source);
                 return Refused(pawn, state, reason, Verdict.NothingToDo);
             }
 
-            // The displaced state's cooldown begins, as when it ends any other way.
-            if (States.IsOurs(same)) Cooldowns.Start(pawn, same!, now, Tuning.CooldownAfter(same!));
             Changed(pawn, same, state, reason, source);
             // A spread's own entries do not spread again.
             if (state == States.Panicked && source is not SpreadSource) Spread(pawn, now);
