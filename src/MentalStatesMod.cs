@@ -179,7 +179,7 @@ public static class MentalStatesMod
                 var (tier, hours, threshold, straw) = MindBreaks.Risk(a);
                 return new object?[] { tier.ToString(), hours, threshold, straw };
             }),
-            ["Threshold"] = new Func<object, double>(p => p is Human a ? MindBreaks.Risk(a).Item3 : 0.35),
+            ["Threshold"] = new Func<object, double>(p => p is Human a ? MindBreaks.Risk(a).Threshold : 0.35),
             ["FreeTimeBreak"] = new Func<object, string?>(p => p is Human a ? MindBreaks.FreeTimeBreak(a) : null),
             ["ActiveBreak"] = new Func<object, string?>(p => p is Human a ? MindBreaks.ActiveBreak(a) : null),
             ["Breaks"] = MindBreaks.Defs.Select(d => d.Id).ToArray(),

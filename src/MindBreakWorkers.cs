@@ -27,9 +27,9 @@ namespace AshMentalStates
             var thing = MindBreaks.SmashTarget(agent);
             if (thing != null) { task = new TaskMeleeAttack(agent, thing); return true; }
             // Nothing left to break: he hangs about near the closest of his own people.
-            var near = ((Agent)agent).Map?.GetSpawnedEntities<Human>()
-                .Where((Human h) => h != agent && ((Agent)h).Faction == ((Agent)agent).Faction && !((Agent)h).IsDeadOrDowned)
-                .OrderBy((Human h) => h.PositionWorld.DistanceSquaredTo(agent.PositionWorld))
+            var near = agent.Map?.GetSpawnedEntities<Human>()
+                .Where(h => h != agent && h.Faction == agent.Faction && !h.IsDeadOrDowned)
+                .OrderBy(h => h.PositionWorld.DistanceSquaredTo(agent.PositionWorld))
                 .FirstOrDefault();
             // With no one of his faction standing, he stays where he is.
             task = near != null ? new TaskIdle(agent, near, 3) : StayPut(agent);
@@ -93,7 +93,7 @@ namespace AshMentalStates
             // With no target the game chooses for him.
             if (at == null) { task = null; return false; }
             // Once they have fought he stays put instead of attacking again.
-            task = MindBreaks.HasFought(agent) ? StayPut(agent) : (Task)new TaskMeleeAttack(agent, at);
+            task = MindBreaks.HasFought(agent) ? StayPut(agent) : new TaskMeleeAttack(agent, at);
             return true;
         }
     }
@@ -119,10 +119,10 @@ namespace AshMentalStates
         public bool Severe;
         private System.Collections.Generic.IEnumerable<Human> AtRisk()
         {
-            if (!((Ascent.Worlds.World.Active?.ActiveMap) is Map map)) return System.Linq.Enumerable.Empty<Human>();
+            if (Ascent.Worlds.World.Active?.ActiveMap is not Map map) return System.Linq.Enumerable.Empty<Human>();
             // Pawns already in a break or a mental state are left out. Severe mode takes every
             // tier from Major up; the other mode takes only Minor.
-            return map.GetSpawnedEntities<Human>().Where((Human h) => ((Agent)h).Faction == Ascent.Worlds.FactionDecOf.Player && !((Agent)h).IsDeadOrDowned && MindBreaks.ActiveBreak(h) == null && Mind.StateOf(h) == null && (Severe ? (int)MindBreaks.Risk(h).Item1 >= (int)Tier.Major : MindBreaks.Risk(h).Item1 == Tier.Minor));
+            return map.GetSpawnedEntities<Human>().Where(h => h.Faction == Ascent.Worlds.FactionDecOf.Player && !h.IsDeadOrDowned && MindBreaks.ActiveBreak(h) == null && Mind.StateOf(h) == null && (Severe ? MindBreaks.Risk(h).Tier >= Tier.Major : MindBreaks.Risk(h).Tier == Tier.Minor));
         }
         public override bool ShouldDisplay()
         {
@@ -137,7 +137,7 @@ namespace AshMentalStates
                 var home = AtRisk().ToArray();
                 if (home.Length == 0) return;
                 // Repeat clicks walk the people at risk in turn.
-                var at = System.Array.IndexOf(home, home.LastOrDefault((Human h) => Selection.IsSelected(h)));
+                var at = System.Array.IndexOf(home, home.LastOrDefault(h => Selection.IsSelected(h)));
                 // Wraps round, e.g. with three at risk and the third selected, the first is next.
                 Entity who = home[(at + 1) % home.Length];
                 Selection.Clear();

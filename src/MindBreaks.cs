@@ -1061,8 +1061,8 @@ namespace AshMentalStates
                         || !(label is Func<object, object, string> labelOf)) return null;
                     IEnumerable<(Human Other, string Label, int Opinion)> rows = topOf(h, 24)
                         .Where(kv => kv.Key is Human other && other != h && other.Map == h.Map && other.IsSpawned && !other.IsDeadOrDowned)
-                        .Select(kv => ((Human)kv.Key, labelOf(h, kv.Key), kv.Value))
-                        .Where(r => keep(r.Item2, r.Item3));
+                        .Select(kv => (Other: (Human)kv.Key, Label: labelOf(h, kv.Key), Opinion: kv.Value))
+                        .Where(r => keep(r.Label, r.Opinion));
                     return order(rows).Select(r => r.Other).FirstOrDefault(x => Reachable(h, x));
                 }
                 catch { return null; }

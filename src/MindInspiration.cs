@@ -146,7 +146,7 @@ namespace AshMentalStates
         /// <summary>On gain and on loss, so the bonus lands or goes at once.</summary>
         private static void Recalculate(Human h)
         {
-            try { ((Entity)h).Stats.Recalculate(); }
+            try { h.Stats.Recalculate(); }
             catch (Exception ex) { MentalStatesMod.Log("stats not recalculated: " + ex.Message); }
         }
     }
