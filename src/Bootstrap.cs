@@ -46,7 +46,7 @@ public partial class PanickedWorker : MindWorker
     {
         // Flees the nearest hostile within 25 to a spot about 12 further from it, kept on the map.
         // With none near he stays put, and Recovery ends the state after six quiet minutes.
-        var hostile = Mind.HostileNear(agent, 25f);
+        var hostile = Mind.HostileNear(agent, Tuning.DangerRadius);
         if (hostile is null) { task = StayPut(agent); return true; }
         var away = agent.PositionWorld - hostile.PositionWorld;
         away.Y = 0;
@@ -64,7 +64,7 @@ public class CoweringWorker : MindWorker
     {
         // A cowering pawn holds still only while a hostile is within 25 units, and stands down
         // when none is.
-        task = Mind.HostileNear(agent, 25f) is null ? null : StayPut(agent);
+        task = Mind.HostileNear(agent, Tuning.DangerRadius) is null ? null : StayPut(agent);
         return task is not null;
     }
 }
@@ -88,7 +88,7 @@ public partial class LastStandWorker : MindWorker
     protected override bool Ask(Agent agent, out Task task)
     {
         // Fights the nearest hostile within 25; with none near he holds his ground.
-        var hostile = Mind.HostileNear(agent, 25f);
+        var hostile = Mind.HostileNear(agent, Tuning.DangerRadius);
         task = hostile is null ? StayPut(agent) : new TaskFight(agent, hostile);
         return true;
     }

@@ -47,7 +47,7 @@ public static class Timing
         // as it does not, so the time under must be continuous. The counters run during breaks and
         // cooldowns too, so a mood that stayed low through a cooldown can fire on the first step
         // after it.
-        for (int t = 1; t <= 3; t++)
+        for (int t = (int)Tier.Minor; t <= (int)Tier.Extreme; t++)
             c.Below[t] = effectiveMood < Thresholds.Line(threshold, (Tier)t) ? c.Below[t] + hours : 0;
 
         // Strain and time since the last break advance on every valid step, whether or not a break
@@ -68,7 +68,7 @@ public static class Timing
         if (c.CooldownHours > 0) { c.CooldownHours = Math.Max(0, c.CooldownHours - hours); return Tier.None; }
         // Deepest tier first: a human under the Extreme line for an hour returns Extreme, even
         // though the Major and Minor counters also qualify.
-        for (int t = 3; t >= 1; t--)
+        for (int t = (int)Tier.Extreme; t >= (int)Tier.Minor; t--)
             if (c.Below[t] >= MinHoursBelow) return (Tier)t;
         return Tier.None;
     }

@@ -35,7 +35,7 @@ public static class BreakRecovery
         c.ActiveHours = 0;
         // Clearing here means only time under the lines after the break began counts toward the
         // next one.
-        for (int t = 1; t <= 3; t++) c.Below[t] = 0;
+        for (int t = (int)Tier.Minor; t <= (int)Tier.Extreme; t++) c.Below[t] = 0;
     }
 
     /// <summary>End the active break: remember it, and start its tier's cooldown.</summary>

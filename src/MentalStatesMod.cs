@@ -175,11 +175,11 @@ public static class MentalStatesMod
             {
                 // A non-human answers with no risk and the default threshold of 0.35, the same
                 // value Threshold falls back to.
-                if (p is not Human a) return new object?[] { "None", 0.0, 0.35, null };
+                if (p is not Human a) return new object?[] { "None", 0.0, Thresholds.Base, null };
                 var (tier, hours, threshold, straw) = MindBreaks.Risk(a);
                 return new object?[] { tier.ToString(), hours, threshold, straw };
             }),
-            ["Threshold"] = new Func<object, double>(p => p is Human a ? MindBreaks.Risk(a).Threshold : 0.35),
+            ["Threshold"] = new Func<object, double>(p => p is Human a ? MindBreaks.Risk(a).Threshold : Thresholds.Base),
             ["FreeTimeBreak"] = new Func<object, string?>(p => p is Human a ? MindBreaks.FreeTimeBreak(a) : null),
             ["ActiveBreak"] = new Func<object, string?>(p => p is Human a ? MindBreaks.ActiveBreak(a) : null),
             ["Breaks"] = MindBreaks.Defs.Select(d => d.Id).ToArray(),

@@ -78,7 +78,7 @@ public static class Mind
             if (pawn?.Health == null || pawn.Health.IsDead)
                 return Refused(pawn, state, reason, Verdict.NotEligible);
             // Shell-shocked goes before the downed check: it is a mood, not a state.
-            if (state == ShellShocked) return ApplyMood(pawn, ShellShockedMood, 6f, reason);
+            if (state == ShellShocked) return ApplyMood(pawn, ShellShockedMood, Tuning.ShellShockedHours, reason);
             // Only a surrender can begin while downed; every other state is refused to a downed
             // pawn.
             if (pawn.Health.IsDowned && state != States.Surrendered) return Refused(pawn, state, reason, Verdict.NotEligible);
@@ -103,7 +103,7 @@ public static class Mind
             t.LastHostileNear = now;
             // Recovery is first checked two minutes of game time after entry, e.g. entered at 1000
             // s, first check at 1120 s.
-            t.NextCheck = now + 120;
+            t.NextCheck = now + Tuning.RecoveryCheckSeconds;
 
             // StartMentalState may end the state at once when there is nothing
             // to do, so read the outcome back.
@@ -204,7 +204,7 @@ public static class Mind
         // both stamps are moved to the new time.
         if (had && t < tr!.LastHostileNear)        // the clock stepped back
         {
-            tr.LastHostileNear = t; tr.NextCheck = t + 120;
+            tr.LastHostileNear = t; tr.NextCheck = t + Tuning.RecoveryCheckSeconds;
         }
         // The first sighting of a state started elsewhere only opens a record; it raises no change
         // event.
@@ -213,7 +213,7 @@ public static class Mind
             tr = TrackOf(pawn);
             tr.Last = now;
             tr.LastHostileNear = t;
-            tr.NextCheck = t + 120;
+            tr.NextCheck = t + Tuning.RecoveryCheckSeconds;
             return;
         }
         if (tr!.Last != now)
@@ -228,8 +228,8 @@ public static class Mind
         }
         // The recovery check runs at most once every 120 s and only on our own states.
         if (!States.IsOurs(now) || t < tr.NextCheck) return;
-        tr.NextCheck = t + 120;
-        if (HostileNear(pawn, 25f) != null) tr.LastHostileNear = t;
+        tr.NextCheck = t + Tuning.RecoveryCheckSeconds;
+        if (HostileNear(pawn, Tuning.DangerRadius) != null) tr.LastHostileNear = t;
 
         // Recovery gets the span since a hostile was last within 25, e.g. last seen at 500 s, now
         // 860 s, gives 360 s.
@@ -239,7 +239,7 @@ public static class Mind
         // only the clock.
         if (why != null) Exit(pawn, why);
         // Stale cooldowns are pruned at most once an hour of game time.
-        if (t >= _nextPrune) { _nextPrune = t + 3600; Cooldowns.Prune(t); }
+        if (t >= _nextPrune) { _nextPrune = t + Tuning.Hour; Cooldowns.Prune(t); }
     }
 
     // The nearest living hostile within the radius.
@@ -298,7 +298,7 @@ public static class Mind
         // Pick gets a radius of 8, a chance of 0.35 and a limit of 3, and the random source as a
         // function.
         var infected = PanicSpread.Pick(
-            Near(from, 8f).Select(a => new Neighbour<Agent>
+            Near(from, Tuning.SpreadRadius).Select(a => new Neighbour<Agent>
             {
                 Pawn = a,
                 Distance = a.PositionWorld.DistanceTo(from.PositionWorld),
@@ -307,7 +307,7 @@ public static class Mind
                 SameSide = a.Faction != null && a.Faction == from.Faction,
                 OnCooldown = Cooldowns.Active(a, States.Panicked, now),
             }),
-            Rng.NextDouble, 8f, 0.35, 3);
+            Rng.NextDouble, Tuning.SpreadRadius, Tuning.SpreadChance, Tuning.SpreadMax);
         foreach (var pawn in infected) TryEnter(pawn, States.Panicked, "panic spread", new SpreadSource(from));
     }
 
@@ -333,7 +333,7 @@ public static class Mind
         Cooldowns.Start(pawn, state, now, Tuning.CooldownAfter(state));
         Tracks.Remove(pawn);
         // A rally leaves its own mood behind.
-        if (reason == "rallied") ApplyMood(pawn, RalliedMood, 4f, reason);
+        if (reason == "rallied") ApplyMood(pawn, RalliedMood, Tuning.RalliedHours, reason);
         Changed(pawn, state, null, reason);
     }
 

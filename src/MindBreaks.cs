@@ -181,8 +181,8 @@ namespace AshMentalStates
         /// <summary>The tier, the hours below it, the threshold, and the FinalStraw.</summary>
         public static (Tier Tier, double Chance, double Threshold, string FinalStraw) Risk(Human h)
         {
-            // The 0.35 here matches the default threshold on a new Track.
-            if (h == null) return (Tier.None, 0, 0.35, null);
+            // The base threshold here matches the default on a new Track.
+            if (h == null) return (Tier.None, 0, Thresholds.Base, null);
             Track t = TrackOf(h);
             // Below is indexed by the tier's integer value, so the Tier enum values must stay
             // valid indexes into Below.
@@ -308,7 +308,7 @@ namespace AshMentalStates
                     Adopt(h, t, fresh: false);
                     continue;
                 }
-                double hours = (now - t.LastAt) / 3600.0;
+                double hours = (now - t.LastAt) / Tuning.Hour;
                 // Ticks less than one game minute apart are skipped, and LastAt is not moved, so
                 // the time adds up until a minute has passed.
                 if (hours < 1.0 / 60) continue;
@@ -350,7 +350,7 @@ namespace AshMentalStates
                 {
                     Tier rolled = Timing.Step(t.Clock, t.Effective, t.Threshold, hours);
                     if (rolled != Tier.None
-                        && Timing.Rolls(rolled, hours, Rng.NextDouble, visitor ? 10.0 : 1.0))
+                        && Timing.Rolls(rolled, hours, Rng.NextDouble, visitor ? Timing.VisitorRarity : 1.0))
                         Begin(h, t, rolled, atRoom.TryGetValue(h.Faction, out int within) ? within : 1);
                 }
             }
@@ -434,7 +434,7 @@ namespace AshMentalStates
                 object raw = TimerField?.GetValue(h.Mental);
                 // The private timer field is read through reflection. If the field is missing or
                 // holds a non-float value, the result is 0 hours.
-                return raw is float f ? BreakRecovery.ElapsedFromTimer(state.DurationHours.Min, f / 3600.0) : 0.0;
+                return raw is float f ? BreakRecovery.ElapsedFromTimer(state.DurationHours.Min, f / Tuning.Hour) : 0.0;
             }
             catch { return 0.0; }
         }
@@ -593,7 +593,7 @@ namespace AshMentalStates
             {
                 // The relief mood is skipped if its definition is missing. Its length is 48.
                 if (Dec.Database<MoodEffectDec>.Get(ReliefMood) is { } relief && h.Mood != null)
-                    h.Mood.AddTimedMoodEffect(relief, 48f);
+                    h.Mood.AddTimedMoodEffect(relief, (float)BreakRecovery.ReliefHours);
             }
             catch (Exception e) { MentalStatesMod.Log("relief mood: " + e.Message); }
         }
@@ -611,7 +611,7 @@ namespace AshMentalStates
 
             // A binge is meals back to back.
             if (id == "Binge" && !(h.ActiveTask is TaskEat)
-                && (now - t.LastAteAt) / 3600.0 >= BingeEveryHours)
+                && (now - t.LastAteAt) / Tuning.Hour >= BingeEveryHours)
                 try { h.RefreshActiveTask(); } catch { }
 
             // A smash ends with the wreck, or after SmashMinutes without one.
@@ -638,7 +638,7 @@ namespace AshMentalStates
             {
                 // A meal still going after RestoreAt is allowed up to three more hours before the
                 // food is given back.
-                if (h.ActiveTask is TaskEat && now < t.RestoreAt + 3 * 3600)
+                if (h.ActiveTask is TaskEat && now < t.RestoreAt + RestoreHours * Tuning.Hour)
                     return;   // the meal is still going
 
                 // Food is returned only if it has not risen from where it was cut, plus a 0.01
@@ -696,7 +696,7 @@ namespace AshMentalStates
             looked = false;
             // A binge may eat every hour and a comfort snack every two. LastAteAt starts at
             // negative infinity, so the first call always looks.
-            if ((now - t.LastAteAt) / 3600.0 < (binge ? BingeEveryHours : SnackEveryHours)) return null;
+            if ((now - t.LastAteAt) / Tuning.Hour < (binge ? BingeEveryHours : SnackEveryHours)) return null;
             looked = true;
             float before = h.Needs.GetNormalizedValue(NeedDecOf.Food);
             var task = EatPastFull(h, binge ? BingeRoom : SnackRoom, out float given);
@@ -811,7 +811,7 @@ namespace AshMentalStates
             bool pessimist = HasTrait(h, "Pessimist");
             Ties.Read(h, out double? temper, out bool amongFriends, out bool lonely, out bool enemy, out bool disliked);
             return Thresholds.Of(optimist, pessimist, temper ?? GameTemper(h), amongFriends, lonely,
-                t.Clock.SinceLastBreakHours < 72, 0);
+                t.Clock.SinceLastBreakHours < Timing.RecentBreakHours, 0);
         }
 
         private static readonly FieldInfo TimerField = typeof(MentalStateTracker).GetField("duration",
@@ -1000,7 +1000,7 @@ namespace AshMentalStates
             public string EndedBy;
             public readonly BreakClock Clock = new BreakClock();
             public double LastAt = double.NaN;
-            public double Threshold = 0.35;
+            public double Threshold = Thresholds.Base;
             public double Effective = 1.0;
             public double LastAteAt = double.NegativeInfinity;
         }

@@ -80,8 +80,8 @@ namespace AshMentalStates
             {
                 if (t.Was && !has)
                 {
-                    // An ended inspiration blocks a new roll for 172800 seconds, two days.
-                    t.CooldownUntil = now + 172800.0;
+                    // An ended inspiration blocks a new roll for its cooldown, two days.
+                    t.CooldownUntil = now + Inspirations.CooldownHours * Tuning.Hour;
                     MentalStatesMod.Log(Mind.Name(h) + ": inspiration over");
                 }
                 t.Was = has;
@@ -120,7 +120,7 @@ namespace AshMentalStates
                 if (mood == null) { MentalStatesMod.Log($"inspiration {d.Id}: no mood {DecPrefix}{d.Id}"); return false; }
                 // The effect lasts 48 and carries the bonus; Of reads the inspiration back from
                 // it.
-                h.Mood.AddTimedMoodEffect(mood, 48f);
+                h.Mood.AddTimedMoodEffect(mood, (float)Inspirations.Hours);
             }
             catch (Exception ex) { MentalStatesMod.Log("inspiration: " + ex.Message); return false; }
             t.Last = d.Id;

@@ -149,7 +149,7 @@ public static class MindSim
                 p.Mood += Math.Sign(target - p.Mood) * Math.Min(0.10, Math.Abs(target - p.Mood)); // moods ease, they do not jump
                 // Ties off passes a null temper, and a break within the last 72 hours counts as
                 // recent.
-                var fragile = Thresholds.Of(p.Optimist, p.Pessimist, opt.Ties ? p.Temper : null, recentlyBroke: p.Clock.SinceLastBreakHours < 72);
+                var fragile = Thresholds.Of(p.Optimist, p.Pessimist, opt.Ties ? p.Temper : null, recentlyBroke: p.Clock.SinceLastBreakHours < Timing.RecentBreakHours);
                 if (opt.MoodFloor) p.Mood = Math.Max(p.Mood, fragile + 0.01 + 0.5 * p.Clock.Strain);
                 if (opt.MoodCeiling) p.Mood = Math.Min(p.Mood, 0.69); // stuck cheerful
                 // Every statistic and every roll uses pressure, which is mood with strain folded
@@ -164,16 +164,16 @@ public static class MindSim
                     inspN++;
                     // When inspiration runs out, 48 hours of cooldown begin. A new one can only
                     // roll after that, and only while no break is active.
-                    if (--p.InspiredLeft <= 0) p.InspirationCooldown = 48;
+                    if (--p.InspiredLeft <= 0) p.InspirationCooldown = Inspirations.CooldownHours;
                 }
                 else if (p.InspirationCooldown > 0) p.InspirationCooldown--;
                 else if (p.Clock.Active is null && Inspirations.Rolls(pr, 1, rng.NextDouble))
                 {
                     var pick = Inspirations.Pick(inspPool, p.LastInspiration, rng.NextDouble);
                     p.LastInspiration = pick.Id;
-                    p.InspiredLeft = 48;
+                    p.InspiredLeft = Inspirations.Hours;
                     r.Inspirations++;
-                    p.Effects.Add((InspiredMood, 48, 48));
+                    p.Effects.Add((InspiredMood, Inspirations.Hours, Inspirations.Hours));
                 }
                 // A check count that stays zero as long as inspiration and its cooldown never
                 // overlap.
@@ -198,7 +198,7 @@ public static class MindSim
                         // A finished break gives +0.10 for 48 hours, with at most three of these
                         // stacked. Matching on exactly 0.10 would also catch another effect of the
                         // same size.
-                        if (p.Effects.Count(e => e.Shift == 0.10) < 3) p.Effects.Add((0.10, 48, 48));
+                        if (p.Effects.Count(e => e.Shift == BreakRecovery.ReliefMood) < BreakRecovery.ReliefStack) p.Effects.Add((BreakRecovery.ReliefMood, BreakRecovery.ReliefHours, BreakRecovery.ReliefHours));
                     }
                 }
                 else if (tier != Tier.None && Timing.Rolls(tier, 1.0, rng.NextDouble, opt.Rarity))
@@ -208,7 +208,7 @@ public static class MindSim
                         Temper = p.Temper, Warmth = p.Warmth, Optimist = p.Optimist, Pessimist = p.Pessimist,
                         HasTies = opt.Ties, HasEnemy = opt.Ties && rng.NextDouble() < 0.3,
                         HasDisliked = opt.Ties && rng.NextDouble() < 0.6, Colonists = colonists,
-                        LastBreak = p.Clock.LastBreak, HoursUnderExtreme = p.Clock.Below[3],
+                        LastBreak = p.Clock.LastBreak, HoursUnderExtreme = p.Clock.Below[(int)Tier.Extreme],
                     };
                     var picked = Chooser.Pick(tier, breaks, ctx, rng.NextDouble);
                     // With no break available, the colonist's hour ends here and nothing is

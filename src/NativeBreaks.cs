@@ -152,7 +152,7 @@ namespace AshMentalStates
         {
             if (double.IsNaN(amount)) return strain;
             // Negative amounts add nothing and the total is capped at 1, so Add(0.9, 0.3) gives 1.
-            return Math.Min(1, Math.Max(0, strain + Math.Max(0, amount)));
+            return Math.Min(MaxStrain, Math.Max(0, strain + Math.Max(0, amount)));
         }
 
         // ease down, never below zero

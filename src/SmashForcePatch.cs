@@ -26,7 +26,7 @@ namespace AshMentalStates
                 if (data.Source is not Human h || !MindBreaks.IsSmashing(h, ___Owner)) return;
                 // Only damage whose source is the smashing pawn and whose owner is his smash
                 // target is scaled, e.g. 5 becomes 40.
-                data.Amount *= 8f;
+                data.Amount *= MindBreaks.SmashForce;
             }
             catch { }
         }
