@@ -83,11 +83,11 @@ public static class Mind
             // pawn.
             if (pawn.Health.IsDowned && state != States.Surrendered) return Refused(pawn, state, reason, Verdict.NotEligible);
             double now = Clock();
-            var same = StateOf(pawn);
+            var current = StateOf(pawn);
             // Precedence weighs the current state, the asked-for one, whether the pawn is the
             // player's and whether that state's cooldown still runs; anything but Accepted is
             // logged as a refusal.
-            Verdict v = Precedence.Decide(same, state, pawn.Faction == FactionDecOf.Player,
+            Verdict v = Precedence.Decide(current, state, pawn.Faction == FactionDecOf.Player,
                                           Cooldowns.Active(pawn, state, now));
             if (v != Verdict.Accepted) return Refused(pawn, state, reason, v);
             var dec = DecOf(state);
@@ -112,18 +112,18 @@ public static class Mind
             finally { _entering = null; }
             // The earlier state is displaced whether or not the start holds, so its cooldown begins,
             // as when it ends any other way.
-            if (States.IsOurs(same)) Cooldowns.Start(pawn, same!, now, Tuning.CooldownAfter(same!));
+            if (States.IsOurs(current)) Cooldowns.Start(pawn, current!, now, Tuning.CooldownAfter(current!));
             if (StateOf(pawn) != state)
             {
                 Tracks.Remove(pawn);     // reading the residue would log a phantom start
                 // The pawn's earlier state was displaced by the failed start, so listeners still
                 // hear that it ended.
-                if (same != null)
-                    Changed(pawn, same, null, $"replaced by {state}, which had nothing to do", source);
+                if (current != null)
+                    Changed(pawn, current, null, $"replaced by {state}, which had nothing to do", source);
                 return Refused(pawn, state, reason, Verdict.NothingToDo);
             }
 
-            Changed(pawn, same, state, reason, source);
+            Changed(pawn, current, state, reason, source);
             // A spread's own entries do not spread again.
             if (state == States.Panicked && source is not SpreadSource) Spread(pawn, now);
             return true;
@@ -146,12 +146,12 @@ public static class Mind
     {
         try
         {
-            var same = StateOf(pawn);
+            var current = StateOf(pawn);
             // Only our own states are ended here; another mod's state, or none, returns false and
             // stays untouched.
-            if (!States.IsOurs(same)) return false;
+            if (!States.IsOurs(current)) return false;
             pawn.Mental.EndMentalState();
-            Ended(pawn, same!, reason);
+            Ended(pawn, current!, reason);
             pawn.RefreshActiveTask();
             return true;
         }
@@ -403,8 +403,8 @@ public static class Mind
 
     internal static double Now()
     {
-        var gx = World.Active?.Time;
-        if (gx != null) return gx.CurrentTime.TotalSeconds;
+        var time = World.Active?.Time;
+        if (time != null) return time.CurrentTime.TotalSeconds;
         // Without an active world the time is 0.
         return 0;
     }

@@ -272,7 +272,7 @@ namespace AshMentalStates
                 .SelectMany(m => m.GetSpawnedEntities<Human>())
                 .Where(h => Sided(h) && h.Health != null && !h.Health.IsDead && h.Mood != null)
                 .Distinct().ToList();
-            List<Human> away = new List<Human>();
+            List<Human> eligible = new List<Human>();
             foreach (Human h in colonists)
             {
                 // A colonist whose clock does not advance here has their timers shifted forward
@@ -280,7 +280,7 @@ namespace AshMentalStates
                 if (!Expeditions.Advances(ReferenceEquals(h.Map, active)))
                     Hold(h, TrackOf(h), now);
                 else if (Breaks(h))
-                    away.Add(h);
+                    eligible.Add(h);
                 else
                 {
                     Track t = TrackOf(h);
@@ -292,10 +292,10 @@ namespace AshMentalStates
                 }
             }
             // Counts are taken once, before any break begins this tick, so every colonist's pick
-            // sees the same room counts.
-            Dictionary<FactionDec, int> atRoom = Sides.Count(away
+            // sees the same counts.
+            Dictionary<FactionDec, int> perSide = Sides.Count(eligible
                 .Select(h => (h.Faction, h.Health.IsDowned, InBreak(h))));
-            foreach (Human h in away)
+            foreach (Human h in eligible)
             {
                 Track t = TrackOf(h);
                 // A missing LastAt (first sight) or a clock that went backwards (a load) resets
@@ -351,7 +351,7 @@ namespace AshMentalStates
                     Tier rolled = Timing.Step(t.Clock, t.Effective, t.Threshold, hours);
                     if (rolled != Tier.None
                         && Timing.Rolls(rolled, hours, Rng.NextDouble, visitor ? Timing.VisitorRarity : 1.0))
-                        Begin(h, t, rolled, atRoom.TryGetValue(h.Faction, out int within) ? within : 1);
+                        Begin(h, t, rolled, perSide.TryGetValue(h.Faction, out int count) ? count : 1);
                 }
             }
         }
@@ -908,21 +908,21 @@ namespace AshMentalStates
                 case "PickingFights":
                     // Hang about the nearest colonist of their own side.
                     Map map = h.Map;
-                    Human dispute = map == null ? null : map.GetSpawnedEntities<Human>()
+                    Human nearest = map == null ? null : map.GetSpawnedEntities<Human>()
                         .Where(x => x != h && x.Faction == h.Faction && !x.IsDeadOrDowned)
                         .OrderBy(x => x.PositionWorld.DistanceSquaredTo(h.PositionWorld))
                         .FirstOrDefault();
                     // With no other member of their own side on the map, PickingFights returns no
                     // task.
-                    if (dispute != null) return new Ascent.AI.TaskIdle(h, dispute, 3);
+                    if (nearest != null) return new Ascent.AI.TaskIdle(h, nearest, 3);
                     return null;
 
                 case "HidingAway":
                     // A player colonist hides at the nearest bed; anyone else keeps away from others.
                     Map here = h.Map;
-                    Bed room = here != null && h.Faction == FactionDecOf.Player ? here.GetSpawnedEntities<Bed>()
+                    Bed bed = here != null && h.Faction == FactionDecOf.Player ? here.GetSpawnedEntities<Bed>()
                         .OrderBy(b => b.PositionWorld.DistanceSquaredTo(h.PositionWorld)).FirstOrDefault() : null;
-                    if (room != null) return new Ascent.AI.TaskIdle(h, room, 1);
+                    if (bed != null) return new Ascent.AI.TaskIdle(h, bed, 1);
                     return AwayFromOthers(h, 4);
             }
             return AwayFromOthers(h, 6);
@@ -931,15 +931,15 @@ namespace AshMentalStates
         /// <summary>Stand away from the nearest other member of their own side.</summary>
         internal static Ascent.AI.Task AwayFromOthers(Ascent.Entities.Agent a, int range)
         {
-            var apart = a.Map == null ? null
+            var nearest = a.Map == null ? null
                 : a.Map.GetSpawnedEntities<Human>()
                     .Where(x => x != a && x.Faction == a.Faction && !x.IsDeadOrDowned)
                     .OrderBy(x => x.PositionWorld.DistanceSquaredTo(a.PositionWorld))
                     .FirstOrDefault();
             // Without anyone to move away from, or when standing on top of someone, they walk
             // along +X instead.
-            Godot.Vector3 away = apart == null ? new Godot.Vector3(1f, 0f, 0f)
-                : (a.PositionWorld - apart.PositionWorld);
+            Godot.Vector3 away = nearest == null ? new Godot.Vector3(1f, 0f, 0f)
+                : (a.PositionWorld - nearest.PositionWorld);
             away.Y = 0;
             // The direction is normalised, so the spot is always 12 units away before being
             // clamped to the map.
@@ -975,10 +975,10 @@ namespace AshMentalStates
             }
             if (h.Map != World.Active?.ActiveMap) return null;   // background colony: try again when the player is back
 
-            Godot.Vector3I desk = h.PositionWorld.ToMapSpace(),
-                closest = Ascent.Engine.MapUtility.GetClosestReachableBorderMapPosition(desk);
+            Godot.Vector3I cell = h.PositionWorld.ToMapSpace(),
+                closest = Ascent.Engine.MapUtility.GetClosestReachableBorderMapPosition(cell);
             // Vector3I.Zero means no reachable border tile was found.
-            if (closest == Godot.Vector3I.Zero && desk != Godot.Vector3I.Zero) return null;
+            if (closest == Godot.Vector3I.Zero && cell != Godot.Vector3I.Zero) return null;
             t.Exit = closest;
             return closest.ToWorldSpace();
         }

@@ -99,14 +99,14 @@ public static class MindSim
             var outlook = rng.NextDouble();
             person.Optimist = outlook < 0.15;
             person.Pessimist = outlook > 0.85;
-            // Optimists and pessimists are shifted by InspiredMood (0.05) either way, and the
+            // Optimists and pessimists are shifted by 0.05 either way, and the
             // result is clamped to 0..1.
-            person.Baseline = Clamp(colonyBase + Gauss(rng) * 0.1 + (person.Optimist ? InspiredMood : 0) - (person.Pessimist ? InspiredMood : 0));
+            person.Baseline = Clamp(colonyBase + Gauss(rng) * 0.1 + (person.Optimist ? 0.05 : 0) - (person.Pessimist ? 0.05 : 0));
             return person;
         }).ToList();
         foreach (var p in pop) p.Mood = p.Baseline;
         var r = new Report { People = people, Days = days };
-        double meanAcc = 0, n = 0, under = 0, under2 = 0, under3 = 0, inBreakN = 0, inspN = 0;
+        double meanAcc = 0, n = 0, under35 = 0, under20 = 0, under05 = 0, inBreakN = 0, inspN = 0;
         var inspPool = Inspirations.Builtin();
 
         // The loop runs days × 24 hours, for example 360 × 24 = 8640 hours, which matches the 8640
@@ -134,7 +134,7 @@ public static class MindSim
                     p.Effects.Add((-(0.10 + 0.20 * rng.NextDouble()), span, span));
                 }
                 if (opt.Ties && rng.NextDouble() < 1.0 / 168) // a spat with mates: once a colonist-week
-                    p.Clock.Strain = Pressure.Add(p.Clock.Strain, InspiredMood + 0.15 * rng.NextDouble());
+                    p.Clock.Strain = Pressure.Add(p.Clock.Strain, 0.05 + 0.15 * rng.NextDouble());
                 // A daily swing of ±0.04 that bottoms out at hour 0 and peaks at hour 12.
                 var target = p.Baseline - 0.04 * Math.Cos(2 * Math.PI * (h % 24) / 24);
                 // Walking backwards lets expired effects be removed without skipping the next one.
@@ -149,16 +149,16 @@ public static class MindSim
                 p.Mood += Math.Sign(target - p.Mood) * Math.Min(0.10, Math.Abs(target - p.Mood)); // moods ease, they do not jump
                 // Ties off passes a null temper, and a break within the last 72 hours counts as
                 // recent.
-                var fragile = Thresholds.Of(p.Optimist, p.Pessimist, opt.Ties ? p.Temper : null, recentlyBroke: p.Clock.SinceLastBreakHours < Timing.RecentBreakHours);
-                if (opt.MoodFloor) p.Mood = Math.Max(p.Mood, fragile + 0.01 + 0.5 * p.Clock.Strain);
+                var threshold = Thresholds.Of(p.Optimist, p.Pessimist, opt.Ties ? p.Temper : null, recentlyBroke: p.Clock.SinceLastBreakHours < Timing.RecentBreakHours);
+                if (opt.MoodFloor) p.Mood = Math.Max(p.Mood, threshold + 0.01 + 0.5 * p.Clock.Strain);
                 if (opt.MoodCeiling) p.Mood = Math.Min(p.Mood, 0.69); // stuck cheerful
                 // Every statistic and every roll uses pressure, which is mood with strain folded
                 // in, not raw mood.
                 var pr = Pressure.Effective(p.Mood, p.Clock.Strain);
                 meanAcc += pr; n++;
-                if (pr < 0.35) under++;
-                if (pr < 0.20) under2++;
-                if (pr < InspiredMood) under3++;
+                if (pr < 0.35) under35++;
+                if (pr < 0.20) under20++;
+                if (pr < 0.05) under05++;
                 if (p.InspiredLeft > 0)
                 {
                     inspN++;
@@ -180,7 +180,7 @@ public static class MindSim
                 if (p.InspiredLeft > 0 && p.InspirationCooldown > 0) r.InspiredInsideCooldown++;
                 // Step runs every hour, even during a break, so the clock keeps counting hours
                 // spent below each threshold.
-                var tier = Timing.Step(p.Clock, pr, fragile, 1.0);
+                var tier = Timing.Step(p.Clock, pr, threshold, 1.0);
                 if (p.Clock.Active is not null)
                 {
                     inBreakN++;
@@ -228,9 +228,9 @@ public static class MindSim
         // Colonist-hours divided by 8640, the number of hours in a 360-day year.
         r.ColonistYears = n / 8640.0;
         r.MeanMood = n > 0 ? meanAcc / n : 0;
-        r.Under35 = n > 0 ? under / n : 0;
-        r.Under20 = n > 0 ? under2 / n : 0;
-        r.Under05 = n > 0 ? under3 / n : 0;
+        r.Under35 = n > 0 ? under35 / n : 0;
+        r.Under20 = n > 0 ? under20 / n : 0;
+        r.Under05 = n > 0 ? under05 / n : 0;
         r.ShareInBreak = n > 0 ? inBreakN / n : 0;
         r.ShareInspired = n > 0 ? inspN / n : 0;
         return r;

@@ -12,11 +12,11 @@ namespace AshMentalStates
         {
             // Looked up by name at install time; a missing method throws here rather than leaving
             // the bonus silently off.
-            var mine = typeof(SimpleHealthTracker).GetMethod("Damage")
+            var target = typeof(SimpleHealthTracker).GetMethod("Damage")
                 ?? throw new MissingMethodException("SimpleHealthTracker.Damage");
-            var me = typeof(SmashForcePatch).GetMethod(nameof(Prefix), BindingFlags.NonPublic | BindingFlags.Static);
+            var method = typeof(SmashForcePatch).GetMethod(nameof(Prefix), BindingFlags.NonPublic | BindingFlags.Static);
             // The returned string is handed back to the caller as is.
-            return LoaderHarmony.Prefix(mine, me, ours, "renrimex.mentalstates.smash");
+            return LoaderHarmony.Prefix(target, method, ours, "renrimex.mentalstates.smash");
         }
 
         private static void Prefix(Entity ___Owner, ref DamageData data)
